@@ -1,0 +1,517 @@
+using Microsoft.Win32;
+using System;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Threading;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace TorvaRen
+{
+	/// <summary>
+	/// Interaction logic for MainWindow.xaml
+	/// </summary>
+	public partial class MainWindow
+	{
+		private static string ipAddress;
+		private static string Acode = Environment.GetEnvironmentVariable("ACODE");
+		private static bool serverAvailable = false;
+		private static bool targetDirFound = false;
+		private static bool checkRunning = false;
+		private DataModel Model;
+		
+		public MainWindow()
+		{
+			InitializeComponent();
+			Model = new DataModel();
+			DataContext = Model;
+			checkServer();
+			checkFilesInStorage();
+			if (Model.ServerAvailable == true) { Model.TestInstallation(); ConsolidateLogs1();}
+		}
+
+		private static string FindInDirectory(DirectoryInfo dir, string name, bool recursive, string subdir)
+		{
+			try
+			{
+				foreach (DirectoryInfo subDirectory in dir.GetDirectories())
+				{
+					if (subDirectory.Name == name)
+					{
+						// subdirectory found here, now check its first subdirectory:
+						if (Directory.Exists(subDirectory.FullName + subdir))
+						{
+							return subDirectory.FullName; // found it
+						}
+					}
+					if (recursive)
+					{
+						// Recursive call
+						var path = FindInDirectory(subDirectory, name, recursive, subdir); //... means search subtree
+						if (!string.IsNullOrEmpty(path)) // if found in subtree return path
+						{
+							return path; 
+						}
+					}
+				}
+				// directory with subdirectory not found in this directory or any subdirectory
+				return null;
+			}
+			catch (Exception) { return null; }
+		}
+
+		private void checkFilesInStorage()
+		{
+			// Look at storage drive for files
+			var DirLogs = Directory.CreateDirectory("Ody1-logs");
+			var PrejmiDir = Directory.CreateDirectory("Prejmi");
+			var UgotoviDir = Directory.CreateDirectory("Ugotovi");
+			var JsonDir = Directory.CreateDirectory("JSON_Reports");
+			var ChassisDir = Directory.CreateDirectory("CHASSIS_CHECK");
+			DirectoryInfo BodyShopDir = new DirectoryInfo("JSON_Reports");
+			int jsonFiles = BodyShopDir.GetFiles("BodyShop*").Count();
+			DirectoryInfo ChassisCheckDir = new DirectoryInfo("CHASSIS_CHECK");
+			int chassisCheckFiles = ChassisCheckDir.GetFiles("ChassisCheck*").Count();
+			logToScreen($"Datotek na sprejem vrat: {jsonFiles}");
+			logToScreen($"Datotek na sprejem vrat: {chassisCheckFiles}");
+			Model.FilesInStorage = (jsonFiles + chassisCheckFiles) > 0;
+		}
+
+		private void setSploh4PathFromRegistry()
+		{
+			// Transfer path from registry and check it's correctness
+			var AsbuiltKey = Registry.CurrentUser.OpenSubKey(@"Software\DU_BradaVan_MitevexCloud", true);
+			if (AsbuiltKey == null) { AsbuiltKey = Registry.CurrentUser.CreateSubKey(@"Software\DU_BradaVan_MitevexCloud"); }
+			
+			ipAddress = (string)AsbuiltKey.GetValue("IpAddress");
+
+			if (string.IsNullOrEmpty(ipAddress) || !Directory.Exists(ipAddress))   // key not found in Registry
+			{
+				ipAddress = FindInDirectory(new DirectoryInfo("C:\\MitevexCloud"), "TransferZUlr", true, "\\JSON_Reports");
+				if (ipAddress == null)
+				{
+					logToScreen("C:\\MitevexCloud dir not found, searching C:");
+					ipAddress = FindInDirectory(new DirectoryInfo("C:"), "TransferZUlr", true, "\\JSON_Reports");
+					if (ipAddress == null)
+					{
+						logToScreen("Unable to find TransferZUlr directory");
+						return;
+					}
+					else
+					{
+						logToScreen("TransferZUlr directory found on C:\\");
+						targetDirFound = true;
+					}
+				}
+				else
+				{
+					logToScreen("TransferZUlr directory found on C:\\MitevexCloud");
+					targetDirFound = true;
+				}
+				AsbuiltKey.SetValue("IpAddress", ipAddress);  // save new directory to Registry
+			}
+			else
+				{
+				logToScreen($"ipAddress to directory: {ipAddress}");
+				targetDirFound = true;
+			}
+		}
+
+		private void logToScreen(string message)
+		{
+			Action addlog = delegate {
+				textBox.Focus();
+				textBox.AppendText(message + "\n");
+				textBox.ScrollToEnd();
+			};
+			Application.Current.Dispatcher.Invoke(addlog);
+		}
+
+		[SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "del")]
+		private void ConsolidateLogs()
+		{
+
+			var sourceDir = new DirectoryInfo(Model.TargetDir);
+			var JSONdir = sourceDir.GetFiles("BodyShop*");
+			foreach (FileInfo file in JSONdir)
+			{
+				if (!File.Exists("JSON_Reports/" + file.Name))
+				{
+					logToScreen("kopiram " + file.Name);
+					File.Move(file.FullName, "JSON_Reports/" + file.Name);
+				}
+				else
+				{
+					logToScreen("brišem " + file.Name);
+					File.Delete(file.FullName);
+				}
+
+			}
+
+			var CHASSISVINdir = sourceDir.GetFiles("ChassisCheck*");
+			foreach (FileInfo file in CHASSISVINdir)
+			{
+				if (!File.Exists("CHASSIS_CHECK/" + file.Name))
+				{
+					logToScreen("kopiram " + file.Name);
+					logToScreen(File.GetCreationTime(file.FullName).ToString());
+					logToScreen(DateTime.Today.ToString());
+					var age = DateTime.Today - File.GetCreationTime(file.FullName);
+					if (age.TotalDays > ConstantTable.GetDoubleConstant(0))
+					{
+						logToScreen("premikam " + file.Name);
+						File.Move(file.FullName, "CHASSIS_CHECK/" + file.Name);
+					}
+				}
+				else
+				{
+					logToScreen("brišem " + file.Name);
+					File.Delete(file.FullName);
+				}
+			}
+
+			var sourceDir1 = new DirectoryInfo(Model.TargetDir + "\\Logs");
+			var LOGdir = sourceDir1.GetFiles("BodyShop*");
+			foreach (FileInfo file in LOGdir)
+			{
+				if (!File.Exists("JSON_Reports/" + file.Name))
+				{
+					logToScreen("kopiram " + file.Name);
+					File.Move(file.FullName, "JSON_Reports/" + file.Name);
+				}
+				else
+				{
+					logToScreen("brišem " + file.Name);
+					File.Delete(file.FullName);
+				}
+			}
+
+			var CHASSISLOGdir = sourceDir1.GetFiles("ChassisCheck*");
+			foreach (FileInfo file in CHASSISLOGdir)
+			{
+				if (!File.Exists("CHASSIS_CHECK/" + file.Name))
+				{
+					logToScreen("kopiram " + file.Name);
+					File.Move(file.FullName, "CHASSIS_CHECK/" + file.Name);
+				}
+				else
+				{
+					logToScreen("brišem " + file.Name);
+					File.Delete(file.FullName);
+				}
+			}
+			Model.FilesOnPC = false;
+			Model.FilesInStorage = true;
+			logToScreen("\nKonec konsolidacije");
+		}
+
+		private void checkServer()
+		{
+			// Check server status
+			var thread = new Thread(testConnectionThread);
+			thread.Start();
+		}
+
+		private void testConnectionThread()
+		{
+			checkRunning = true;
+			Model.TargetDir = Environment.GetEnvironmentVariable("USERPROFILE") + "\\MitevexCloud";
+			logToScreen("Preverjam namestitev ...");
+			setSploh4PathFromRegistry();
+			try
+			{
+				Model.TestInstallation();
+			}
+			catch (Exception ex)
+			{
+				logToScreen(ex.Message);
+			}
+			if (Model.Installed)
+			{
+				logToScreen("Nameščena verzija: " + Model.InstalledVersion);
+				logToScreen("Razpoložljiva verzija: " + Model.AvailableVersion);
+				if (Model.InstallationNeeded)
+				{
+					logToScreen("Potrebna je posodobitev");
+				}
+				if (Model.Running)
+				{
+					logToScreen("Program teče");
+				}
+				logToScreen("Stanje opravila: " + Model.TaskState);
+			}
+			else
+			{
+				logToScreen("Program ni nameščen");
+			}
+			if (Directory.Exists(Model.TargetDir))
+			{
+				var targetDir = new DirectoryInfo(Model.TargetDir);
+				int bodyShopFiles = targetDir.GetFiles("BodyShop*").Count();
+				int chassisCheckFiles = targetDir.GetFiles("ChassisCheck*").Count();
+				if (!Directory.Exists(Model.TargetDir + "\\Arhiv"))
+				{
+					Directory.CreateDirectory(Model.TargetDir + "\\Arhiv");
+				}
+				targetDir = new DirectoryInfo(Model.TargetDir + "\\Arhiv");
+				bodyShopFiles += targetDir.GetFiles("BodyShop*").Count();
+				chassisCheckFiles += targetDir.GetFiles("ChassisCheck*").Count();
+				logToScreen($"Datotek BodyShop na računalniku: {bodyShopFiles}");
+				logToScreen($"Datotek ChassisCheck na računalniku: {chassisCheckFiles}");
+				Model.FilesOnPC = (bodyShopFiles + chassisCheckFiles) > 0;
+			}
+			else
+			{
+				Directory.CreateDirectory(Model.TargetDir);
+				Directory.CreateDirectory(Model.TargetDir + "\\Arhiv");
+				logToScreen("Ustvarjena ciljna mapa");
+			}
+			checkRunning = false;
+		}
+
+		public bool ServerReady() /// Preveri ali lahko začne z delom in vrne success če lahko
+        {
+			try
+			{
+
+				var client = WebRequest.CreateHttp("http://www.cloudportal.example/printezt/testidr.php");
+				client.Method = "POST";
+				var postData = $"mac=SLO0000AAZ0Stari{Acode}";
+				var data = System.Text.Encoding.UTF8.GetBytes(postData);
+				client.ContentType = "application/x-www-form-urlencoded";
+				client.ContentLength = data.Length;
+				var stream = client.GetRequestStream();
+				stream.Write(data, 0, data.Length);
+				stream.Close();
+				var response = client.GetResponse();
+				var answer = ((HttpWebResponse)response).StatusDescription.ToString();
+				var ResponseStream = response.GetResponseStream();
+				var reader = new StreamReader(ResponseStream);
+				reader.ReadToEnd();
+				reader.Close();
+				ResponseStream.Close();
+				response.Close();
+				if (answer == "Uspesna avtorizacija 1.teta")
+				{
+					if (serverAvailable == false)
+					{
+						serverAvailable = true;
+						logToScreen("S| ***   Madeži dosegljivi   ");
+					}
+					return true;
+				}
+				else {
+					if (serverAvailable == true)
+					{
+						serverAvailable = false;
+						logToScreen("S|   Madeži NEdosegljivi ***");
+					}
+				}
+
+				return false;
+			}
+			catch (Exception ex)
+			{
+				serverAvailable = false;
+				logToScreen("E| "
+					+ ex.Message);
+			}
+			return serverAvailable;
+		}
+
+		public string UploadMultipart(string module, string _Name, string _Path)
+		{
+			using (var client = new HttpClient())
+			using (var formData = new MultipartFormDataContent())
+			using (var fileStream = File.OpenRead(_Path + "\\" + _Name))
+			{
+				HttpContent fileStreamContent = new StreamContent(fileStream);
+				formData.Add(new StringContent(module), "mac");
+				formData.Add(new StringContent(_Name), "sporocilo");
+				formData.Add(fileStreamContent, "upload");
+				var url = "http://www.cloudportal.example/printezt/ody1.php";	
+				var response = client.PostAsync(url, formData).Result;
+				if (response.IsSuccessStatusCode)
+				{
+					return response.Content.ReadAsStringAsync().Result;
+				}
+				else
+				{
+					logToScreen($"Error response while uploading data: {response}");
+					return "";
+				}
+			}
+		}
+
+		private void checkLog_Click(object sender, RoutedEventArgs e)
+		{
+			// Account for case that TargetDir was changed since program start
+			checkServer();
+			checkFilesInStorage();
+		}
+
+		private void uninstallClick(object sender, RoutedEventArgs e)
+		{
+			Model.removeSheduledTask();
+			Model.removeExecutable();
+			checkServer();
+		}
+
+		private void Button_Click_1(object sender, RoutedEventArgs e)
+		{
+			if (checkRunning == true)
+			{
+				MessageBox.Show("Namestitev prepovedana, posodobitev na voljo");
+				return;
+			}
+
+			var dlg = new Window1 { Owner = this };
+			var result = dlg.ShowDialog();
+			if (result == true)
+			{
+				Model.stopSheduledTask();
+				Model.installExecutable();
+				Model.createSheduledTask();
+			}
+			else
+			{ 
+				Model.removeSheduledTask();
+				Model.removeExecutable();
+			}
+			checkServer();
+		}
+
+		private void moveLogClick(object sender, RoutedEventArgs e)
+		{
+			// Moves (consolidates) logs from other computer to Documents folder
+			ConsolidateLogs();
+		}
+
+		private void checkThisClick(object sender, RoutedEventArgs e)
+		{
+			button4.IsEnabled = false;
+			var myThread = new Thread(testTransferThread);
+			myThread.Start();
+		}
+
+		private void testTransferThread()
+		{
+			var answer1 = ServerReady();
+
+			if (answer1)
+			{
+				var JSONdir = new DirectoryInfo("C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+				var answer3 = JSONdir.GetFiles("Bodyshop*");
+				foreach (FileInfo file in answer3)
+				{
+					var test31 = "";
+					if (FileVersionInfo.GetVersionInfo("C:\\Odis1\\SKD\\SKDSpredaja\\SKDSpredaja.exe").FileVersion.ToString().Equals("1.0.0.0"))
+					{
+						test31 = UploadMultipart("logi", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+					}
+					else
+					{
+						test31 = UploadMultipart("logistari", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+					}
+					if (!string.IsNullOrEmpty(test31))
+					{
+						File.Delete("C:\\Odis1\\SKD\\SKDSpredaja\\Logs\\" + file.Name);
+						logToScreen("Log file deleted: " + file.Name);
+						logToScreen("Response: " + test31);
+						downloadAndSave("http://www.cloudportal.example/printezt/" + test31, "C:\\Odis1\\SKD\\SKDSpredaja");
+					}
+				}
+
+				var JSONdir1 = new DirectoryInfo("C:\\Odis1\\SKD\\SKDIzdaja\\ProdukcijskeIp");
+				var answer2 = JSONdir1.GetFiles("*.txt");
+				foreach (FileInfo file in answer2)
+				{
+					if (!string.IsNullOrEmpty(UploadMultipart("potrdilo", file.Name, "C:\\Odis1\\SKD\\SKDIzdaja\\ProdukcijskeIp")))
+						File.Move(file.FullName, "C:\\Odis1\\SKD\\SKDIzdaja\\sent\\" + file.Name);
+				}
+
+				logToScreen("***  Ody1 - sporočila uspešno poslana  ***");
+				Model.FilesInStorage = false;
+			}
+			else
+			{
+				logToScreen("*** ERROR, Ody1 server ne deluje  ***");
+			}
+		}
+
+
+		private static void downloadAndSave(string url, string path)
+		{
+			var fileName = Path.GetFileName(url);
+			if (File.Exists(path + "\\" + fileName))
+			{
+				File.Delete(path + "\\" + fileName);
+			}
+			var wclient = new WebClient();
+			wclient.DownloadFileAsync(new Uri(url), path + "\\" + fileName);
+		}
+
+		private void updateButton_Click(object sender, RoutedEventArgs e)
+		{
+			var answer1 = ServerReady();
+			if (answer1)
+			{
+
+				Model.TestInstallation();        // Refresh model
+				ConsolidateLogs1();
+			}
+		}
+
+		private void ConsolidateLogs1()
+		{
+			try
+			{
+				using (var client = new HttpClient())
+				using (var formData = new MultipartFormDataContent())
+				{
+					formData.Add(new StringContent("logAvailable"), "request");
+					formData.Add(new StringContent(Model.AvailableVersion), "version");  // Available
+					var response = client.PostAsync("http://www.cloudportal.example/printezt/ody1.php", formData).Result;
+					if (response.IsSuccessStatusCode)
+					{
+						var responseString = response.Content.ReadAsStringAsync().Result;
+						if (responseString == "Ody1 update not needed")
+						{
+							logToScreen("No update needed");
+						}
+						else
+						{
+							logToScreen("Starting update download");
+							downloadAndSave(responseString, System.IO.Directory.GetCurrentDirectory());
+							logToScreen("Server query OK");
+						}
+					}
+					else
+					{
+						logToScreen($"Error: {response}");
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				logToScreen("Error - Ody1_update: " + ex.Message);
+			}
+		}
+
+		private void Button_Click_2(object sender, RoutedEventArgs e)
+		{
+			try
+			{
+				new J2534Manager { Owner = this }.ShowDialog();
+			}
+			catch (Exception ex)
+			{
+				logToScreen("Error - J2534: " + ex.ToString());
+			}
+		}
+	}
+}
