@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TorvaRen
+{
+	public partial class App : Application
+	{
+	}
+}
