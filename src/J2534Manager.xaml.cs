@@ -124,7 +124,7 @@ namespace TorvaRen
                 {
                     Serial5054 = (string)_hKeyOpenPort.GetValue("SoftwareVersion");
                     string Main_File_Name = (string)_hKeyOpenPort.GetValue("FunctionLibrary");
-                    SelectedPDUDll = (string)_hKeyOpenPort.GetValue("Name");
+                    SelectedPDUDll = (string)_hKeyOpenPort.GetValue("ConfigApplication");
                     SelectedHardwareType = (string)_hKeyOpenPort.GetValue("PSEUSBCableNumber");
                     if (File.Exists(Main_File_Name))
                     {
@@ -180,7 +180,7 @@ namespace TorvaRen
             {
                 Serial5054 = (string)_hKeyOpenPort.GetValue("SoftwareVersion");
                 string Main_File_Name = (string)_hKeyOpenPort.GetValue("FunctionLibrary");
-                SelectedPDUDll = (string)_hKeyOpenPort.GetValue("Name");
+                SelectedPDUDll = (string)_hKeyOpenPort.GetValue("ConfigApplication");
                 if (File.Exists(Main_File_Name))
                 {
                     _Destination_Main_File = Main_File_Name;
