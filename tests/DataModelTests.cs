@@ -23,7 +23,6 @@ namespace TorvaRen.Tests
 
 		public void Dispose()
 		{
-			model.removeSheduledTask();
 			Directory.SetCurrentDirectory(previousDirectory);
 			Directory.Delete(root, true);
 		}
