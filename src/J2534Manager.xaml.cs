@@ -113,7 +113,7 @@ namespace TorvaRen
                 for (int i = 0; i < SubKeys.Length; i++)
                 {
                     string s = SubKeys[i];
-                    if (s.Contains("5054A"))
+                    if (s.Contains("5054"))
                     {
                         _PDUInstDir = s;
                         _hKeyOpenPort = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + s, true);
@@ -157,7 +157,7 @@ namespace TorvaRen
             {
                 if (File.Exists(_Destination_Main_File))
                     File.Delete(_Destination_Main_File);
-                _hKeyJ2534.DeleteSubKeyTree(_PDUInstDir);
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + _PDUInstDir);
                 Installed_J2534 = false;
                 return "J2534 Driver Removed";
             }
@@ -217,7 +217,7 @@ namespace TorvaRen
                 return false;
             if (_hKeyOpenPort != null)
             {
-                _hKeyJ2534.DeleteSubKeyTree(_PDUInstDir);
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + _PDUInstDir);
             }
             _PDUInstDir = "OSS-" + _SelectedHardwareType + "-" + _serial5054;
             try
@@ -268,7 +268,7 @@ namespace TorvaRen
             }
 
             var WebClient = new System.Net.WebClient();
-            WebClient.DownloadFileAsync(new Uri(url + file), destinationFolder + @"\" + file);
+            WebClient.DownloadFile(new Uri(url + file), destinationFolder + @"\" + file);
         }
     }
 }

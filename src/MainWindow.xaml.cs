@@ -95,7 +95,7 @@ namespace TorvaRen
 				if (ipAddress == null)
 				{
 					logToScreen("C:\\MitevexCloud dir not found, searching C:");
-					ipAddress = FindInDirectory(new DirectoryInfo("C:"), "TransferZUlr", true, "\\JSON_Reports");
+					ipAddress = FindInDirectory(new DirectoryInfo("C:\\"), "TransferZUlr", true, "\\JSON_Reports");
 					if (ipAddress == null)
 					{
 						logToScreen("Unable to find TransferZUlr directory");
@@ -174,7 +174,7 @@ namespace TorvaRen
 				}
 			}
 
-			var sourceDir1 = new DirectoryInfo(Model.TargetDir + "\\Logs");
+			var sourceDir1 = Directory.CreateDirectory(Model.TargetDir + "\\Logs");
 			var LOGdir = sourceDir1.GetFiles("BodyShop*");
 			foreach (FileInfo file in LOGdir)
 			{
@@ -394,7 +394,18 @@ namespace TorvaRen
 		private void checkThisClick(object sender, RoutedEventArgs e)
 		{
 			button4.IsEnabled = false;
-			var myThread = new Thread(testTransferThread);
+			var myThread = new Thread(() =>
+			{
+				try
+				{
+					testTransferThread();
+				}
+				catch (Exception ex)
+				{
+					logToScreen("Error - Ody1_send: " + ex.Message);
+				}
+				Dispatcher.Invoke(() => button4.IsEnabled = true);
+			});
 			myThread.Start();
 		}
 
