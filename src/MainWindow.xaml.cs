@@ -17,7 +17,7 @@ namespace TorvaRen
 	/// </summary>
 	public partial class MainWindow
 	{
-		private static string ipAddress;
+		private static string transferDir;
 		private static string Acode = Environment.GetEnvironmentVariable("ACODE");
 		private static bool serverAvailable = false;
 		private static bool targetDirFound = false;
@@ -29,9 +29,9 @@ namespace TorvaRen
 			InitializeComponent();
 			Model = new DataModel();
 			DataContext = Model;
-			checkServer();
+			checkInstallation();
 			checkFilesInStorage();
-			if (Model.ServerAvailable == true) { Model.TestInstallation(); ConsolidateLogs1();}
+			if (Model.ServerAvailable == true) { Model.TestInstallation(); checkForUpdate();}
 		}
 
 		private static string FindInDirectory(DirectoryInfo dir, string name, bool recursive, string subdir)
@@ -81,22 +81,22 @@ namespace TorvaRen
 			Model.FilesInStorage = (jsonFiles + chassisCheckFiles) > 0;
 		}
 
-		private void setSploh4PathFromRegistry()
+		private void setTransferPathFromRegistry()
 		{
 			// Transfer path from registry and check it's correctness
-			var AsbuiltKey = Registry.CurrentUser.OpenSubKey(@"Software\DU_BradaVan_MitevexCloud", true);
-			if (AsbuiltKey == null) { AsbuiltKey = Registry.CurrentUser.CreateSubKey(@"Software\DU_BradaVan_MitevexCloud"); }
+			var settingsKey = Registry.CurrentUser.OpenSubKey(@"Software\DU_BradaVan_MitevexCloud", true);
+			if (settingsKey == null) { settingsKey = Registry.CurrentUser.CreateSubKey(@"Software\DU_BradaVan_MitevexCloud"); }
 			
-			ipAddress = (string)AsbuiltKey.GetValue("IpAddress");
+			transferDir = (string)settingsKey.GetValue("IpAddress");
 
-			if (string.IsNullOrEmpty(ipAddress) || !Directory.Exists(ipAddress))   // key not found in Registry
+			if (string.IsNullOrEmpty(transferDir) || !Directory.Exists(transferDir))   // key not found in Registry
 			{
-				ipAddress = FindInDirectory(new DirectoryInfo("C:\\MitevexCloud"), "TransferZUlr", true, "\\JSON_Reports");
-				if (ipAddress == null)
+				transferDir = FindInDirectory(new DirectoryInfo("C:\\MitevexCloud"), "TransferZUlr", true, "\\JSON_Reports");
+				if (transferDir == null)
 				{
 					logToScreen("C:\\MitevexCloud dir not found, searching C:");
-					ipAddress = FindInDirectory(new DirectoryInfo("C:\\"), "TransferZUlr", true, "\\JSON_Reports");
-					if (ipAddress == null)
+					transferDir = FindInDirectory(new DirectoryInfo("C:\\"), "TransferZUlr", true, "\\JSON_Reports");
+					if (transferDir == null)
 					{
 						logToScreen("Unable to find TransferZUlr directory");
 						return;
@@ -112,11 +112,11 @@ namespace TorvaRen
 					logToScreen("TransferZUlr directory found on C:\\MitevexCloud");
 					targetDirFound = true;
 				}
-				AsbuiltKey.SetValue("IpAddress", ipAddress);  // save new directory to Registry
+				settingsKey.SetValue("IpAddress", transferDir);  // save new directory to Registry
 			}
 			else
 				{
-				logToScreen($"ipAddress to directory: {ipAddress}");
+				logToScreen($"ipAddress to directory: {transferDir}");
 				targetDirFound = true;
 			}
 		}
@@ -209,19 +209,19 @@ namespace TorvaRen
 			logToScreen("\nKonec konsolidacije");
 		}
 
-		private void checkServer()
+		private void checkInstallation()
 		{
-			// Check server status
-			var thread = new Thread(testConnectionThread);
+			// Check installation status
+			var thread = new Thread(checkInstallationThread);
 			thread.Start();
 		}
 
-		private void testConnectionThread()
+		private void checkInstallationThread()
 		{
 			checkRunning = true;
 			Model.TargetDir = Environment.GetEnvironmentVariable("USERPROFILE") + "\\MitevexCloud";
 			logToScreen("Preverjam namestitev ...");
-			setSploh4PathFromRegistry();
+			setTransferPathFromRegistry();
 			try
 			{
 				Model.TestInstallation();
@@ -350,7 +350,7 @@ namespace TorvaRen
 		private void checkLog_Click(object sender, RoutedEventArgs e)
 		{
 			// Account for case that TargetDir was changed since program start
-			checkServer();
+			checkInstallation();
 			checkFilesInStorage();
 		}
 
@@ -358,7 +358,7 @@ namespace TorvaRen
 		{
 			Model.removeSheduledTask();
 			Model.removeExecutable();
-			checkServer();
+			checkInstallation();
 		}
 
 		private void Button_Click_1(object sender, RoutedEventArgs e)
@@ -382,7 +382,7 @@ namespace TorvaRen
 				Model.removeSheduledTask();
 				Model.removeExecutable();
 			}
-			checkServer();
+			checkInstallation();
 		}
 
 		private void moveLogClick(object sender, RoutedEventArgs e)
@@ -398,7 +398,7 @@ namespace TorvaRen
 			{
 				try
 				{
-					testTransferThread();
+					transferThread();
 				}
 				catch (Exception ex)
 				{
@@ -409,7 +409,7 @@ namespace TorvaRen
 			myThread.Start();
 		}
 
-		private void testTransferThread()
+		private void transferThread()
 		{
 			var answer1 = ServerReady();
 
@@ -473,11 +473,11 @@ namespace TorvaRen
 			{
 
 				Model.TestInstallation();        // Refresh model
-				ConsolidateLogs1();
+				checkForUpdate();
 			}
 		}
 
-		private void ConsolidateLogs1()
+		private void checkForUpdate()
 		{
 			try
 			{
