@@ -67,11 +67,11 @@ namespace TorvaRen
 		private void checkFilesInStorage()
 		{
 			// Look at storage drive for files
-			var DirLogs = Directory.CreateDirectory("Ody1-logs");
-			var PrejmiDir = Directory.CreateDirectory("Prejmi");
-			var UgotoviDir = Directory.CreateDirectory("Ugotovi");
-			var JsonDir = Directory.CreateDirectory("JSON_Reports");
-			var ChassisDir = Directory.CreateDirectory("CHASSIS_CHECK");
+			Directory.CreateDirectory("Ody1-logs");
+			Directory.CreateDirectory("Prejmi");
+			Directory.CreateDirectory("Ugotovi");
+			Directory.CreateDirectory("JSON_Reports");
+			Directory.CreateDirectory("CHASSIS_CHECK");
 			DirectoryInfo BodyShopDir = new DirectoryInfo("JSON_Reports");
 			int jsonFiles = BodyShopDir.GetFiles("BodyShop*").Count();
 			DirectoryInfo ChassisCheckDir = new DirectoryInfo("CHASSIS_CHECK");
@@ -136,8 +136,8 @@ namespace TorvaRen
 		{
 
 			var sourceDir = new DirectoryInfo(Model.TargetDir);
-			var JSONdir = sourceDir.GetFiles("BodyShop*");
-			foreach (FileInfo file in JSONdir)
+			var bodyShopFiles = sourceDir.GetFiles("BodyShop*");
+			foreach (FileInfo file in bodyShopFiles)
 			{
 				if (!File.Exists("JSON_Reports/" + file.Name))
 				{
@@ -152,8 +152,8 @@ namespace TorvaRen
 
 			}
 
-			var CHASSISVINdir = sourceDir.GetFiles("ChassisCheck*");
-			foreach (FileInfo file in CHASSISVINdir)
+			var chassisCheckFiles = sourceDir.GetFiles("ChassisCheck*");
+			foreach (FileInfo file in chassisCheckFiles)
 			{
 				if (!File.Exists("CHASSIS_CHECK/" + file.Name))
 				{
@@ -174,9 +174,9 @@ namespace TorvaRen
 				}
 			}
 
-			var sourceDir1 = Directory.CreateDirectory(Model.TargetDir + "\\Logs");
-			var LOGdir = sourceDir1.GetFiles("BodyShop*");
-			foreach (FileInfo file in LOGdir)
+			var logsDir = Directory.CreateDirectory(Model.TargetDir + "\\Logs");
+			var logBodyShopFiles = logsDir.GetFiles("BodyShop*");
+			foreach (FileInfo file in logBodyShopFiles)
 			{
 				if (!File.Exists("JSON_Reports/" + file.Name))
 				{
@@ -190,8 +190,8 @@ namespace TorvaRen
 				}
 			}
 
-			var CHASSISLOGdir = sourceDir1.GetFiles("ChassisCheck*");
-			foreach (FileInfo file in CHASSISLOGdir)
+			var logChassisCheckFiles = logsDir.GetFiles("ChassisCheck*");
+			foreach (FileInfo file in logChassisCheckFiles)
 			{
 				if (!File.Exists("CHASSIS_CHECK/" + file.Name))
 				{
@@ -288,7 +288,7 @@ namespace TorvaRen
 				stream.Write(data, 0, data.Length);
 				stream.Close();
 				var response = client.GetResponse();
-				var answer = ((HttpWebResponse)response).StatusDescription.ToString();
+				var answer = ((HttpWebResponse)response).StatusDescription;
 				var ResponseStream = response.GetResponseStream();
 				var reader = new StreamReader(ResponseStream);
 				reader.ReadToEnd();
@@ -411,35 +411,33 @@ namespace TorvaRen
 
 		private void transferThread()
 		{
-			var answer1 = ServerReady();
-
-			if (answer1)
+			if (ServerReady())
 			{
-				var JSONdir = new DirectoryInfo("C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
-				var answer3 = JSONdir.GetFiles("Bodyshop*");
-				foreach (FileInfo file in answer3)
+				var logDir = new DirectoryInfo("C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+				var logFiles = logDir.GetFiles("Bodyshop*");
+				foreach (FileInfo file in logFiles)
 				{
-					var test31 = "";
-					if (FileVersionInfo.GetVersionInfo("C:\\Odis1\\SKD\\SKDSpredaja\\SKDSpredaja.exe").FileVersion.ToString().Equals("1.0.0.0"))
+					var uploadAnswer = "";
+					if (FileVersionInfo.GetVersionInfo("C:\\Odis1\\SKD\\SKDSpredaja\\SKDSpredaja.exe").FileVersion.Equals("1.0.0.0"))
 					{
-						test31 = UploadMultipart("logi", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+						uploadAnswer = UploadMultipart("logi", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
 					}
 					else
 					{
-						test31 = UploadMultipart("logistari", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
+						uploadAnswer = UploadMultipart("logistari", file.Name, "C:\\Odis1\\SKD\\SKDSpredaja\\Logs");
 					}
-					if (!string.IsNullOrEmpty(test31))
+					if (!string.IsNullOrEmpty(uploadAnswer))
 					{
 						File.Delete("C:\\Odis1\\SKD\\SKDSpredaja\\Logs\\" + file.Name);
 						logToScreen("Log file deleted: " + file.Name);
-						logToScreen("Response: " + test31);
-						downloadAndSave("http://www.cloudportal.example/printezt/" + test31, "C:\\Odis1\\SKD\\SKDSpredaja");
+						logToScreen("Response: " + uploadAnswer);
+						downloadAndSave("http://www.cloudportal.example/printezt/" + uploadAnswer, "C:\\Odis1\\SKD\\SKDSpredaja");
 					}
 				}
 
-				var JSONdir1 = new DirectoryInfo("C:\\Odis1\\SKD\\SKDIzdaja\\ProdukcijskeIp");
-				var answer2 = JSONdir1.GetFiles("*.txt");
-				foreach (FileInfo file in answer2)
+				var certificateDir = new DirectoryInfo("C:\\Odis1\\SKD\\SKDIzdaja\\ProdukcijskeIp");
+				var certificates = certificateDir.GetFiles("*.txt");
+				foreach (FileInfo file in certificates)
 				{
 					if (!string.IsNullOrEmpty(UploadMultipart("potrdilo", file.Name, "C:\\Odis1\\SKD\\SKDIzdaja\\ProdukcijskeIp")))
 						File.Move(file.FullName, "C:\\Odis1\\SKD\\SKDIzdaja\\sent\\" + file.Name);
@@ -468,8 +466,7 @@ namespace TorvaRen
 
 		private void updateButton_Click(object sender, RoutedEventArgs e)
 		{
-			var answer1 = ServerReady();
-			if (answer1)
+			if (ServerReady())
 			{
 
 				Model.TestInstallation();        // Refresh model
