@@ -97,17 +97,17 @@ namespace TorvaRen
         {
             _HardwareType.Add("5054A");
             _HardwareType.Add("5054");
-            _hKeyPDU = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PDX");
+            _hKeyPDU = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PDX");
             if (_hKeyPDU != null)
             {
                 _DetectionProgram = (string)_hKeyPDU.GetValue("Apps");
             }
             if (_DetectionProgram != null)
             {
-                _hKeyJ2534 = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PassThruSupport.04.04", true);
+                _hKeyJ2534 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\PassThruSupport.04.04", true);
                 if (_hKeyJ2534 == null)
                 {
-                    _hKeyJ2534 = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PassThruSupport.04.04");
+                    _hKeyJ2534 = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PassThruSupport.04.04");
                 }
                 var SubKeys = _hKeyJ2534.GetSubKeyNames();
                 for (int i = 0; i < SubKeys.Length; i++)
@@ -116,7 +116,7 @@ namespace TorvaRen
                     if (s.Contains("5054"))
                     {
                         _PDUInstDir = s;
-                        _hKeyOpenPort = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + s, true);
+                        _hKeyOpenPort = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + s, true);
                     }
                 }
 
@@ -222,7 +222,7 @@ namespace TorvaRen
             _PDUInstDir = "OSS-" + _SelectedHardwareType + "-" + _serial5054;
             try
             {
-                _hKeyOpenPort = (RegistryKey)Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + _PDUInstDir);
+                _hKeyOpenPort = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\WOW6432Node\PassThruSupport.04.04\" + _PDUInstDir);
                 _hKeyOpenPort.SetValue("FunctionLibrary", _Destination_Main_File, Microsoft.Win32.RegistryValueKind.String);
                 _hKeyOpenPort.SetValue("Vendor", "OSS / TOPDON", Microsoft.Win32.RegistryValueKind.String);
                 _hKeyOpenPort.SetValue("PSEUSBCableNumber", _SelectedHardwareType, Microsoft.Win32.RegistryValueKind.String);
@@ -231,7 +231,7 @@ namespace TorvaRen
                 _hKeyOpenPort.SetValue("Comment", "", Microsoft.Win32.RegistryValueKind.String); 
                 _hKeyOpenPort.SetValue("SoftwareVersion", _serial5054, Microsoft.Win32.RegistryValueKind.String);
                 _hKeyOpenPort.SetValue("VendorIconString", "topdon", Microsoft.Win32.RegistryValueKind.String);
-                _hKeyOpenPort.SetValue("ISO15765CHNMaximum", 1, Microsoft.Win32.RegistryValueKind.DWord); ;
+                _hKeyOpenPort.SetValue("ISO15765CHNMaximum", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 _hKeyOpenPort.SetValue("J170012", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 _hKeyOpenPort.SetValue("J178507", 1, Microsoft.Win32.RegistryValueKind.DWord);
                 _hKeyOpenPort.SetValue("J180012", 1, Microsoft.Win32.RegistryValueKind.DWord);
